@@ -4,6 +4,8 @@ using System.Security.Cryptography;
 
 namespace TorlaVio;
 
+public record SpeedTestReading(DateTimeOffset Timestamp, string Status, double? DownloadMbps, double? UploadMbps, long ReceivedBytes, long SentBytes, double ElapsedSeconds, string Message);
+
 public sealed class InternetSpeedTest
 {
     /// <summary>
@@ -16,6 +18,7 @@ public sealed class InternetSpeedTest
     private const int UploadBytes = 2_000_000;
     private const double DownloadSeconds = 8;
     private const double UploadSeconds = 8;
+    private static readonly string Server = Environment.GetEnvironmentVariable("MONITEUR_SERVEUR_MESURE") ?? "https://speed.cloudflare.com";
     private readonly Action<SpeedTestReading> onReading;
     private readonly HttpMessageHandler? customHandler;
     private int running;
@@ -43,7 +46,7 @@ public sealed class InternetSpeedTest
         timeout.CancelAfter(TimeSpan.FromSeconds(30));
         try
         {
-            var handler = customHandler ?? new SocketsHttpHandler { AutomaticDecompression = DecompressionMethods.None, AllowAutoRedirect = false, ConnectTimeout = TimeSpan.FromSeconds(5) };
+            var handler = customHandler ?? new HttpClientHandler { AutomaticDecompression = DecompressionMethods.None, AllowAutoRedirect = false };
             // The client disposes the handler only when it created the handler itself; a handler
             // passed in by the caller is left to the caller.
             using var http = new HttpClient(handler, customHandler is null) { Timeout = Timeout.InfiniteTimeSpan };
@@ -52,7 +55,7 @@ public sealed class InternetSpeedTest
             onReading(Report("preparation", "Connexion au serveur de mesure Cloudflare…"));
             // A zero-byte request opens the connection before timing starts, so connection setup
             // is kept out of the download rate.
-            using (var warm = await http.GetAsync("https://speed.cloudflare.com/__down?bytes=0", timeout.Token)) warm.EnsureSuccessStatusCode();
+            using (var warm = await http.GetAsync($"{Server}/__down?bytes=0", timeout.Token)) warm.EnsureSuccessStatusCode();
             var rate = Stopwatch.StartNew(); var nextReport = TimeSpan.Zero;
             var buffer = new byte[65536];
             using (var downloadTimeout = CancellationTokenSource.CreateLinkedTokenSource(timeout.Token))
@@ -66,12 +69,12 @@ public sealed class InternetSpeedTest
                         var chunk = Math.Min(DownloadMaxChunk, DownloadTarget - received);
                         // A fresh GUID in every chunk URL keeps each request distinct, alongside
                         // the no-cache headers.
-                        using var response = await http.GetAsync($"https://speed.cloudflare.com/__down?bytes={chunk}&tortelin={Guid.NewGuid():N}", HttpCompletionOption.ResponseHeadersRead, downloadTimeout.Token);
+                        using var response = await http.GetAsync($"{Server}/__down?bytes={chunk}&tortelin={Guid.NewGuid():N}", HttpCompletionOption.ResponseHeadersRead, downloadTimeout.Token);
                         response.EnsureSuccessStatusCode();
                         // A length that differs from the requested chunk makes the byte count
                         // meaningless, so the run fails instead.
                         if (response.Content.Headers.ContentLength != chunk) throw new InvalidDataException("Réponse de mesure de taille inattendue.");
-                        await using var stream = await response.Content.ReadAsStreamAsync(downloadTimeout.Token);
+                        using var stream = await response.Content.ReadAsStreamAsync(downloadTimeout.Token);
                         long streamed = 0;
                         while (true)
                         {
@@ -109,7 +112,7 @@ public sealed class InternetSpeedTest
                     {
                         using var content = new ByteArrayContent(payload);
                         content.Headers.ContentType = new("application/octet-stream");
-                        using var response = await http.PostAsync("https://speed.cloudflare.com/__up", content, uploadTimeout.Token);
+                        using var response = await http.PostAsync($"{Server}/__up", content, uploadTimeout.Token);
                         response.EnsureSuccessStatusCode();
                         sent += payload.Length;
                         measured = rate.Elapsed.TotalSeconds;
@@ -136,5 +139,5 @@ public sealed class InternetSpeedTest
     /// Returns null for no bytes or non-positive or non-finite time. Example: 25,000,000 bytes in 2
     /// s gives 25,000,000 × 8 / 2 / 1,000,000 = 100 Mbps.
     /// </summary>
-    public static double? Mbps(long bytes, double seconds) => bytes <= 0 || seconds <= 0 || !double.IsFinite(seconds) ? null : bytes * 8d / seconds / 1_000_000d;
+    public static double? Mbps(long bytes, double seconds) => bytes <= 0 || seconds <= 0 || double.IsNaN(seconds) || double.IsInfinity(seconds) ? null : bytes * 8d / seconds / 1_000_000d;
 }

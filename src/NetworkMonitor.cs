@@ -49,10 +49,10 @@ sealed class NetworkMonitor(
     // Well-known public addresses of each family, one packet out and one
     // matching answer back every two seconds: a cheap signal that the
     // internet is actually answering.
-    static readonly IPAddress V4A = IPAddress.Parse("1.1.1.1");
-    static readonly IPAddress V4B = IPAddress.Parse("8.8.8.8");
-    static readonly IPAddress V6A = IPAddress.Parse("2606:4700:4700::1111");
-    static readonly IPAddress V6B = IPAddress.Parse("2001:4860:4860::8888");
+    static readonly IPAddress V4A = IPAddress.Parse(Environment.GetEnvironmentVariable("MONITEUR_CIBLE_A") ?? "1.1.1.1");
+    static readonly IPAddress V4B = IPAddress.Parse(Environment.GetEnvironmentVariable("MONITEUR_CIBLE_B") ?? "8.8.8.8");
+    static readonly IPAddress V6A = IPAddress.Parse(Environment.GetEnvironmentVariable("MONITEUR_CIBLE_A6") ?? "2606:4700:4700::1111");
+    static readonly IPAddress V6B = IPAddress.Parse(Environment.GetEnvironmentVariable("MONITEUR_CIBLE_B6") ?? "2001:4860:4860::8888");
 
     ProbeBatch? lastProbes;
 
@@ -105,7 +105,7 @@ sealed class NetworkMonitor(
                         : "Carte déconnectée ou route Internet absente";
                     if (up)
                     {
-                        var stats = chosen!.GetIPStatistics();
+                        var stats = chosen!.GetIPv4Statistics();
                         received = stats.BytesReceived;
                         sent = stats.BytesSent;
                         (receiveRate, sendRate) = rates.Read(chosen.Id, received.Value, sent.Value, clock.Elapsed.TotalSeconds);
@@ -234,7 +234,7 @@ sealed class NetworkMonitor(
         {
             using var ping = new Ping();
             // The 1.2 s timeout keeps the three parallel probes well inside the 2 s round.
-            var reply = await ping.SendPingAsync(target, TimeSpan.FromMilliseconds(1200), new byte[32], cancellationToken: stop);
+            var reply = await ping.SendPingAsync(target, 1200, new byte[32]);
             return new ProbeReading(target.ToString(),
                 reply.Status == IPStatus.Success ? "reponse" : "sans_reponse",
                 reply.Status == IPStatus.Success ? reply.RoundtripTime : null);

@@ -12,7 +12,7 @@ public sealed class NetworkRates
   var interval = now - seconds;
   // A rate is only given for the same id, an interval of 0.1 to 10 s, and counters that did not go
   // backwards or negative; otherwise both rates are null.
-  var comparable = id is not null && id == previousId && interval is >= .1 and <= 10 && rx >= 0 && tx >= 0 && received >= 0 && sent >= 0 && rx >= received && tx >= sent && double.IsFinite(now);
+  var comparable = id is not null && id == previousId && interval is >= .1 and <= 10 && rx >= 0 && tx >= 0 && received >= 0 && sent >= 0 && rx >= received && tx >= sent && !double.IsNaN(now) && !double.IsInfinity(now);
   IntervalSeconds = comparable ? interval : null;
   // Bytes to megabits per second: 1,250,000 bytes over 1 s gives 1250000 * 8 / 1 / 1000000 = 10
   // Mb/s.
@@ -43,4 +43,9 @@ internal static class Program
   try { File.AppendAllText(Path.Combine(DataPath, "erreurs.log"), DateTimeOffset.Now + " " + value + Environment.NewLine); } catch { }
  }
  static void ShowError(Exception e) { Log(e.ToString()); MessageBox.Show("TORTELIN Moniteur a rencontré une erreur.\n\n" + e.Message + "\n\nDétail : " + Path.Combine(DataPath, "erreurs.log"), "TORTELIN Moniteur", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+}
+/// <summary>What the SDK generates for .NET 6 and later, written out for net48.</summary>
+internal static class ApplicationConfiguration
+{
+ internal static void Initialize() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); }
 }
