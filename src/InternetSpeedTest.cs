@@ -127,7 +127,7 @@ public sealed class InternetSpeedTest
         }
         catch (OperationCanceledException)
         { down = up = null; return Terminal(stop.IsCancellationRequested ? "annule" : "echec", stop.IsCancellationRequested ? "Test arrêté · aucun résultat validé." : "Délai du test dépassé · aucun résultat validé."); }
-        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidOperationException)
+        catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or InvalidOperationException)
         { down = up = null; return Terminal("echec", $"Test indisponible · {ex.Message}"); }
         finally { Volatile.Write(ref running, 0); }
 

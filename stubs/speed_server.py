@@ -39,4 +39,5 @@ class Handler(BaseHTTPRequestHandler):
 
 
 ThreadingHTTPServer.daemon_threads = True
+ThreadingHTTPServer.handle_error = lambda *args: None  # a client that stops mid-transfer
 ThreadingHTTPServer((sys.argv[1], int(sys.argv[2])), Handler).serve_forever()
