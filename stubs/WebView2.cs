@@ -10,7 +10,7 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     public class WebView2 : TextBox
     {
-        public WebView2() { Multiline = true; ReadOnly = true; ScrollBars = ScrollBars.Both; WordWrap = false; }
+        public WebView2() { Multiline = true; ReadOnly = true; ScrollBars = ScrollBars.Vertical; }
         public CoreWebView2? CoreWebView2 { get; private set; }
         public Task EnsureCoreWebView2Async() { CoreWebView2 ??= new CoreWebView2(this); return Task.CompletedTask; }
     }
