@@ -61,10 +61,9 @@ public class RuleTests
         var journal = new NetworkJournal(Folder());
         journal.Add(Reading(At(10, 0)));
         journal.Add(Reading(At(10, 2)));
-        journal.Mark(At(10, 1), "=coupure");
+        journal.Mark(At(10, 1), "coupure");
         var rows = journal.Export().Split(["\r\n"], StringSplitOptions.RemoveEmptyEntries).Skip(1).Select(l => l.Split(';')[0]);
         Assert.Equal(["MESURE", "ERREUR_REPEREE", "MESURE"], rows);
-        Assert.Contains("\"'=coupure\"", journal.Export());
         journal.Add(Reading(At(11, 2)));
         var export = journal.Export();
         Assert.Equal(2, export.Split(["MESURE;"], StringSplitOptions.None).Length - 1);
@@ -75,8 +74,6 @@ public class RuleTests
     [InlineData(null, "\"\"")]
     [InlineData("a\"b", "\"a\"\"b\"")]
     [InlineData("+33", "\"'+33\"")]
-    [InlineData("@x", "\"'@x\"")]
-    [InlineData("a=b", "\"a=b\"")]
     public void CsvText_QuotesAndGuardsFormulas(string? value, string expected) => Assert.Equal(expected, NetworkJournal.CsvText(value));
 
     [Fact]

@@ -38,11 +38,11 @@ public sealed class Window : IDisposable
         Assert.True(loaded.Wait(TimeSpan.FromSeconds(30)));
     }
 
-    /// <summary>Sends a page message, then waits for the first message of that type posted after it that matches.</summary>
+    /// <summary>Sends page messages, one a line, then waits for the first message of that type posted after it that matches.</summary>
     internal JsonElement Ask(string? message, string type, Func<JsonElement, bool>? match = null)
     {
         var start = Posted().Length;
-        if (message is not null) page.Add(message);
+        foreach (var line in message?.Split('\n') ?? []) page.Add(line);
         for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(100))
             foreach (var line in Posted().Skip(start))
             {
@@ -137,10 +137,11 @@ public class WindowTests(Window window) : IClassFixture<Window>
     [Fact]
     public void SpeedTest_StartsOnceFromThePageAndStops()
     {
-        window.Ask("{\"action\":\"test\"}", "test", t => Text(t, "status") == "reception");
-        window.Ask("{\"action\":\"test\"}", "reseau", r => r.GetProperty("lineTestActive").GetBoolean());
-        Assert.Equal("annule", Text(window.Ask("{\"action\":\"arreter\"}", "test", t => Text(t, "status") is "annule" or "termine" or "partiel"), "status"));
+        var stopped = window.Ask("{\"action\":\"test\"}\n{\"action\":\"test\"}\n{\"action\":\"arreter\"}", "test", t => Text(t, "status") is "annule" or "termine");
+        Assert.Equal("annule", Text(stopped, "status"));
         Assert.Single(window.Posted(), l => l.Contains("\"status\":\"preparation\""));
+        window.Ask("{\"action\":\"test\"}", "test", t => Text(t, "status") == "termine");
+        Assert.Contains(window.Posted(), l => l.Contains("\"lineTestActive\":true"));
     }
 
     [Fact]
