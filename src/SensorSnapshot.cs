@@ -15,7 +15,7 @@ public record HardwareReading(string Id, string Name, string Type, List<SensorRe
 /// Publishes the system panel about once a second until cancelled; a failing cycle becomes the
 /// snapshot's Error, and sensors that cannot be opened leave the rest of the snapshot.
 /// </summary>
-public sealed class SystemMonitor(Action<SystemSnapshot> publish)
+sealed class SystemMonitor(Action<SystemSnapshot> publish)
 {
     const double GiB = 1 << 30;
     System.Diagnostics.PerformanceCounter? cpu;
