@@ -43,14 +43,10 @@ public sealed class Window : IDisposable
     {
         var start = Posted().Length;
         foreach (var line in message?.Split('\n') ?? []) page.Add(line);
-        for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(100))
-            foreach (var line in Posted().Skip(start))
-            {
-                var root = JsonDocument.Parse(line).RootElement;
-                if (root.GetProperty("type").GetString() == type && (match?.Invoke(root.GetProperty("data")) ?? true))
-                    return root.GetProperty("data");
-            }
-        throw new TimeoutException($"Aucun message « {type} » attendu après {message}");
+        JsonElement[] found = [];
+        Until(() => (found = Posted().Skip(start).Select(l => JsonDocument.Parse(l).RootElement).Where(m => m.GetProperty("type").GetString() == type)
+            .Select(m => m.GetProperty("data")).Where(match ?? (_ => true)).Take(1).ToArray()).Length > 0);
+        return found[0];
     }
 
     internal string[] Posted() => Written().Split(['\n'], StringSplitOptions.RemoveEmptyEntries).Where(l => l.StartsWith("{")).ToArray();
