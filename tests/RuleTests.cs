@@ -8,7 +8,7 @@ public class RuleTests
     static readonly ProbeReading Probe = new("10.77.1.1", "reponse", 1);
     static NetworkReading Reading(DateTimeOffset at) => new(at, "pc0", "pc0", 1, 2, Probe, Probe, Probe, [], true, "", "ok");
     static DateTimeOffset At(int hour, int minute) => new(new DateTime(2026, 3, 2, hour, minute, 0, DateTimeKind.Local));
-    static string Folder() => Path.Combine(Path.GetTempPath(), "torlavio-" + Guid.NewGuid().ToString("N"));
+    internal static string Folder() => Path.Combine(Path.GetTempPath(), "torlavio-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
     public void Journal_WritesBomAndHeaderOnlyInANewFile_OneFilePerHour()

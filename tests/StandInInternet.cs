@@ -19,7 +19,7 @@ public class StandInInternetTests
     public async Task NetworkMonitor_FollowsTheRouteToTheVethAndProbesAnswer()
     {
         var readings = new List<NetworkReading>();
-        var monitor = new NetworkMonitor(new NetworkJournal(Path.Combine(Path.GetTempPath(), "torlavio-" + Guid.NewGuid().ToString("N"))), r => { lock (readings) readings.Add(r); }, () => false);
+        var monitor = new NetworkMonitor(new NetworkJournal(RuleTests.Folder()), r => { lock (readings) readings.Add(r); }, () => false);
         using var stop = new CancellationTokenSource();
         var run = monitor.RunAsync(stop.Token);
         NetworkReading[] Seen() { lock (readings) return readings.ToArray(); }

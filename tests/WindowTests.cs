@@ -15,7 +15,7 @@ public sealed class Window : IDisposable
     readonly BlockingCollection<string> page = [];
     readonly StringWriter posted = new();
     readonly TextWriter output;
-    internal readonly string Data = Path.Combine(Path.GetTempPath(), "torlavio-" + Guid.NewGuid().ToString("N"));
+    internal readonly string Data = RuleTests.Folder();
     internal MonitorForm Form = null!;
 
     public Window()
