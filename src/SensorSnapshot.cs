@@ -1,6 +1,3 @@
-using System.Dynamic;
-using System.Text.Json;
-using System.Text.Json.Serialization;
 using LibreHardwareMonitor.Hardware;
 
 namespace TorlaVio;
