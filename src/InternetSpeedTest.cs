@@ -101,7 +101,6 @@ public sealed class InternetSpeedTest
             RandomNumberGenerator.Fill(payload);
             // Bytes are added to the upload total only after the server answers with a success
             // status, so a cancelled POST adds nothing to the rate.
-            double measured = 0; // only count bytes confirmed by an HTTP response
             using (var uploadTimeout = CancellationTokenSource.CreateLinkedTokenSource(timeout.Token))
             {
                 uploadTimeout.CancelAfter(TimeSpan.FromSeconds(10));
@@ -115,8 +114,7 @@ public sealed class InternetSpeedTest
                         using var response = await http.PostAsync($"{Server}/__up", content, uploadTimeout.Token);
                         response.EnsureSuccessStatusCode();
                         sent += payload.Length;
-                        measured = rate.Elapsed.TotalSeconds;
-                        up = Mbps(sent, measured);
+                        up = Mbps(sent, rate.Elapsed.TotalSeconds);
                         onReading(Report("envoi", "Test d’envoi · moyenne provisoire"));
                     }
                 }
