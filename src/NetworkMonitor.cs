@@ -32,10 +32,7 @@ sealed class NetworkMonitor(
         [In] byte[] address, out uint index);
 
     readonly NetworkRates rates = new();
-    /// <summary>
-    /// Not readonly, unlike its neighbours, yet nothing shown reassigns it.
-    /// </summary>
-    NetworkJournal journal = journal;
+    readonly NetworkJournal journal = journal;
     readonly Stopwatch clock = Stopwatch.StartNew();
 
     // Set by the UI while the operator watches; read once per sampling cycle.
@@ -235,7 +232,7 @@ sealed class NetworkMonitor(
                 reply.Status == IPStatus.Success ? "reponse" : "sans_reponse",
                 reply.Status == IPStatus.Success ? reply.RoundtripTime : null);
         }
-        catch (Exception ex) when (ex is PingException or System.Net.Sockets.SocketException or InvalidOperationException)
+        catch (Exception ex) when (ex is PingException or SocketException or InvalidOperationException)
         {
             return new ProbeReading(target.ToString(), "indisponible", null);
         }
