@@ -250,7 +250,7 @@ sealed class NetworkMonitor(
         var raw = new byte[v6 ? 28 : 16];
         // The family field is written in machine byte order, as the native sockaddr layout
         // expects: 2 for IPv4, 23 for IPv6 on Windows.
-        BitConverter.GetBytes((ushort)(v6 ? 23 : 2)).CopyTo(raw, 0);
+        BitConverter.GetBytes((ushort)(v6 ? AddressFamily.InterNetworkV6 : AddressFamily.InterNetwork)).CopyTo(raw, 0);
         // The address starts after family and port (offset 4) for IPv4, and after family, port and
         // flow info (offset 8) for IPv6; the rest of the buffer stays zero.
         target.GetAddressBytes().CopyTo(raw, v6 ? 8 : 4);
